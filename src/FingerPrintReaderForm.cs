@@ -109,6 +109,7 @@ Message: " + ex.Message, "Error");
         private BSCR bscr;
         private bool startGrab;
         private bool abortThread;
+        private int grabNumber;
 
         #region Helper methods
 
@@ -125,15 +126,15 @@ Message: " + ex.Message, "Error");
         /// This method continously paints images of the finger print scanner on this form
         /// until grabbing is stopped.
         /// </summary>
-        /// <param name="state">Unused thread pool state</param>
+        /// <param name="state">The number of the grab that this worker serves</param>
         public void StartRefreshPictureBoxThread(object state)
         {
             // Invoke runs each grab on the UI thread and waits for it, so grabs never overlap; the
-            // flag is checked after each grab.
+            // flag and the grab number are checked after each grab.
             do
             {
                 this.Invoke(new PicureBoxRefreshDelegate(RefreshPictureBoxMethod));
-            } while (!abortThread);
+            } while (!abortThread && (int)state == grabNumber);
         }
 
         /// <summary>
@@ -141,8 +142,12 @@ Message: " + ex.Message, "Error");
         /// </summary>
         public void RefreshPictureBoxMethod()
         {
-            // A null image leaves the Paint handler drawing the NO FINGER placeholder.
-            picFingerPrint.Image = bscr.GrabFingerprintBitmap();
+            // A null image leaves the Paint handler drawing the NO FINGER placeholder. A grab queued
+            // before grabbing stopped is skipped, as the form may have shut the reader down by then.
+            if (!abortThread)
+            {
+                picFingerPrint.Image = bscr.GrabFingerprintBitmap();
+            }
         }
 
         /// <summary>
@@ -161,6 +166,8 @@ Message: " + ex.Message, "Error");
             e.Graphics.Clear(Color.LightGray);
 
             e.Graphics.DrawString(text, drawFont, drawBrush, x, y);
+            drawFont.Dispose();
+            drawBrush.Dispose();
         }
         #endregion
 
@@ -173,7 +180,7 @@ Message: " + ex.Message, "Error");
 
             if (!startGrab)
             {
-                // The worker leaves its loop after its current grab finishes, not immediately.
+                // The worker leaves its loop once its current Invoke returns, not immediately.
                 abortThread = true;
 
                 //Force a repaint because the last image remains
@@ -184,11 +191,13 @@ Message: " + ex.Message, "Error");
             }
             else
             {
-                // Cleared before queueing so the new worker does not exit after one grab.
+                // Cleared before queueing so the new worker does not exit after one grab; a worker
+                // of an earlier grab that has not yet seen the flag leaves on the new grab number.
                 abortThread = false;
+                grabNumber++;
 
                 //Launch a thread to fetch images from the Fingerprint reader
-                ThreadPool.QueueUserWorkItem(new WaitCallback(StartRefreshPictureBoxThread));
+                ThreadPool.QueueUserWorkItem(new WaitCallback(StartRefreshPictureBoxThread), grabNumber);
                 menuItemStart.Text = "Stop Grab";
                 menuItemExit.Enabled = false;
             }

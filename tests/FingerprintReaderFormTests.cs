@@ -136,6 +136,11 @@ namespace CalibrateMC75.Tests
             Assert.True(ExitItem(form).Enabled);
             // The grab loop ends after the grab it has queued, which only the message loop runs.
             PumpUntil(() => false, 500);
+
+            // Closing the window while grabbing shuts the reader down before the grab that the worker
+            // has queued runs; that grab must not reach the closed reader.
+            form.Close();
+            form.RefreshPictureBoxMethod();
         }
 
         [Fact]
