@@ -137,8 +137,8 @@ namespace CalibrateMC75.Tests
             // The grab loop ends after the grab it has queued, which only the message loop runs.
             PumpUntil(() => false, 500);
 
-            // Closing the window while grabbing shuts the reader down before the grab that the worker
-            // has queued runs; that grab must not reach the closed reader.
+            // When the window closes while grabbing, the grab that the worker has queued runs only
+            // after Closing has shut the reader down; that grab must not reach the closed reader.
             form.Close();
             form.RefreshPictureBoxMethod();
         }
