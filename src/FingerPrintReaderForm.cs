@@ -16,7 +16,7 @@ namespace CalibrateMC75
     {
         #region Delegates
 
-        delegate void PicureBoxRefreshDelegate();
+        delegate void PictureBoxRefreshDelegate();
 
         #endregion
 
@@ -133,7 +133,7 @@ Message: " + ex.Message, "Error");
             // flag and the grab number are checked after each grab.
             do
             {
-                this.Invoke(new PicureBoxRefreshDelegate(RefreshPictureBoxMethod));
+                this.Invoke(new PictureBoxRefreshDelegate(RefreshPictureBoxMethod));
             } while (!abortThread && (int)state == grabNumber);
         }
 
