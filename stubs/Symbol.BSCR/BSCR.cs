@@ -33,7 +33,8 @@ namespace Symbol.BSCR
         // The firmware is read and reported in chunks of this many bytes.
         const int ChunkSize = 1024;
 
-        string reader;
+        // The reader's images, listed once when it is enabled; null while it is not.
+        string[] images;
         string downloadPath;
         int downloadSent;
         int downloadTotal;
@@ -61,7 +62,10 @@ namespace Symbol.BSCR
             {
                 throw new IOException("No fingerprint reader was found at '" + folder + "' (BSCR_READER).");
             }
-            reader = folder;
+            images = Directory.GetFiles(folder)
+                .Where(name => name.EndsWith(".bmp", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
+                .OrderBy(name => name, StringComparer.Ordinal)
+                .ToArray();
             nextImage = 0;
             Status("Reader found at " + folder);
             FingerPrintStateChanged?.Invoke(this, new FingerPrintStateChangedEventArgs(FingerPrintState.Initializing));
@@ -101,10 +105,6 @@ namespace Symbol.BSCR
         /// </summary>
         public Bitmap GrabFingerprintBitmap()
         {
-            string[] images = Directory.GetFiles(reader)
-                .Where(name => name.EndsWith(".bmp", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
-                .OrderBy(name => name, StringComparer.Ordinal)
-                .ToArray();
             if (images.Length == 0)
             {
                 return null;
@@ -116,12 +116,12 @@ namespace Symbol.BSCR
 
         public void Disable()
         {
-            reader = null;
+            images = null;
         }
 
         public void Close()
         {
-            reader = null;
+            images = null;
         }
 
         void Status(string message)
